@@ -9,6 +9,7 @@ namespace QmakeInstallExample
     public class Program
     {
         private const string USAGE = "usage: QmakeInstallExample before-install LANG | start | stop | exit | kill | show-results | running | autostart | set-autostart | reset-autostart";
+        private const string RUN_KEY = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
 
         public static int Main(string[] args)
         {
@@ -18,10 +19,10 @@ namespace QmakeInstallExample
                 Console.WriteLine(new QmakeInstallMain().ActionsBeforeInstall(args[1]));
                 return 0;
             }
-            if (command.EndsWith("autostart"))
+            // Windows always has the Run key; Mono's registry may not
+            if (command.EndsWith("autostart") && Registry.LocalMachine.OpenSubKey(RUN_KEY) == null)
             {
-                // Windows always has the Run key; Mono's registry may not
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").Close();
+                Registry.LocalMachine.CreateSubKey(RUN_KEY).Close();
             }
 
             bool result;
