@@ -51,7 +51,7 @@ namespace QmakeInstall
             translateTable.Add("fra", fraList);
 
             Hashtable engList = new Hashtable();
-            engList.Add("QUESTION", QUESTION_FRA);
+            engList.Add("QUESTION", QUESTION_ENG);
             engList.Add("ERROR", ERROR_ENG);
             engList.Add("ASK_CLOSE_SERVER", ASK_CLOSE_SERVER_ENG);
             engList.Add("ERROR_CLOSE_SERVER", ERROR_CLOSE_SERVER_ENG);
