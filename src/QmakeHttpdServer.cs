@@ -47,13 +47,13 @@ namespace QmakeInstall
             COPYDATASTRUCT cds = new COPYDATASTRUCT();
             cds.dwData = (IntPtr) msgID;
             cds.cbData = 0;
-            cds.lpData = (IntPtr)0;
+            cds.lpData = IntPtr.Zero;
 
             IntPtr hwnd = FindWindow(QMAKEHTTPD_CLASSNAME, QMAKEHTTPD_WINDOWNAME);
 
             IntPtr cdsIp = Marshal.AllocCoTaskMem(Marshal.SizeOf(cds));
             Marshal.StructureToPtr(cds, cdsIp, false);
-            if ((int)SendMessage(hwnd, WM_COPYDATA, (IntPtr)0, cdsIp) == 1)
+            if ((int)SendMessage(hwnd, WM_COPYDATA, IntPtr.Zero, cdsIp) == 1)
             {
                 retVal = true;
             }
